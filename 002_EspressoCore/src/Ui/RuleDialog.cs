@@ -16,7 +16,7 @@ public sealed class RuleDialog : Dialog
     {
         ("A program", (long)RuleKind.Program), ("Network activity (a download or upload)", (long)RuleKind.Network),
         ("Processor activity", (long)RuleKind.Cpu), ("Disk activity", (long)RuleKind.Disk),
-        ("Sound is playing", (long)RuleKind.Sound), ("A second screen or projector", (long)RuleKind.Screen),
+        ("Sound is playing", (long)RuleKind.Sound), ("A second screen or projector", (long)RuleKind.Display),
         ("On mains power", (long)RuleKind.Mains),
     };
 
@@ -24,9 +24,8 @@ public sealed class RuleDialog : Dialog
 
     public RuleDialog(Rule r)
     {
-        var levels = new StackPanel();
         var level = r.Level;
-        Ux.LevelChooser(levels, r.Level, l => level = l);
+        var levels = Ux.Levels(r.Level, l => level = l);
 
         var kind = new Picker(Kinds) { Width = 280 };
         var programField = new StackPanel();
@@ -38,30 +37,30 @@ public sealed class RuleDialog : Dialog
         var mode = new Picker(new[] { ("While it is running", (long)ProgramMode.Running), ("While it is the screen being watched", (long)ProgramMode.FullScreen) });
         var direction = new Picker(new[] { ("Either way", (long)Direction.Either), ("Download only", (long)Direction.Download), ("Upload only", (long)Direction.Upload) });
         var threshold = Kit.Number(r.Threshold, "0.01", "100000", 80);
-        var unit = Kit.Dim(r.Kind == RuleKind.Cpu ? "percent of the whole processor" : "MB per second");
+        var unit = Kit.T(r.Kind == RuleKind.Cpu ? "percent of the whole processor" : "MB per second", 12.5, Kit.Dim);
         var mainsField = new CheckBox { Content = "Only while it is plugged in", IsChecked = r.MainsOnly, Foreground = Kit.Fg, Margin = new Thickness(0, 6, 0, 0) };
         var name = new TextBox { Text = r.Name, Width = 280 };
-        var note = Kit.Dim("Off when Espresso is off, so the PC is free to sleep by day and awake by night.");
-        var then = new Picker(new[] { ("Go on as before", (long)Then.KeepAsBefore), ("Let it sleep if it can", (long)Then.AllowSleep) }) { Width = 280 };
+        var note = Kit.T("Off when Espresso is off, so the PC is free to sleep by day and awake by night.", 12.5, Kit.Dim, wrap: true);
+        var then = new Picker(Ux.ThenOptions) { Width = 280 };
 
         // "Watching a full-screen video" is the same rule with the mode set.
-        var presetFs = new Link("Watching something full-screen", false, () =>
+        var presetFs = Kit.Link("Watching something full-screen", () =>
         {
             Preset("Watching something full-screen", RuleKind.Program, 0, 5, 30, Level.Display, ProgramMode.FullScreen);
         });
-        var presetDl = new Link("A download is running", false, () =>
+        var presetDl = Kit.Link("A download is running", () =>
         {
             Preset("A download is running", RuleKind.Network, 0.5, 10, 60, Level.System, ProgramMode.Running, Direction.Download);
         });
-        var presetBk = new Link("A backup or copy is running", false, () =>
+        var presetBk = Kit.Link("A backup or copy is running", () =>
         {
             Preset("A backup or copy is running", RuleKind.Disk, 5, 20, 120, Level.System, ProgramMode.Running);
         });
-        var presetCpu = new Link("Rendering or compiling", false, () =>
+        var presetCpu = Kit.Link("Rendering or compiling", () =>
         {
             Preset("Rendering or compiling", RuleKind.Cpu, 50, 30, 60, Level.System, ProgramMode.Running);
         });
-        var presetAv = new Link("Music or a call", false, () => Preset("Music or a call", RuleKind.Sound, 0, 5, 60, Level.System, ProgramMode.Running));
+        var presetAv = Kit.Link("Music or a call", () => Preset("Music or a call", RuleKind.Sound, 0, 5, 60, Level.System, ProgramMode.Running));
 
         void FillPrograms()
         {
@@ -79,10 +78,10 @@ public sealed class RuleDialog : Dialog
             catch (Exception ex) { Log.Write("Listing programs: " + ex.Message); }
             running.SetOptions(_programs.Select((n, i) => (n, (long)i)).Prepend(("Choose…", -1)), -1);
         }
-        running.Changed(v =>
+        running.Picked += v =>
         {
             if (v >= 0 && v < _programs.Count) program.Text = _programs[(int)v];
-        });
+        };
 
         void Show()
         {
@@ -146,37 +145,37 @@ public sealed class RuleDialog : Dialog
             DialogResult = true;
         }
 
-        var remove = new Button { Content = "Remove rule", Height = Kit.Ctl, Padding = new Thickness(12, 0, 12, 0), Visibility = r.Id == 0 ? Visibility.Collapsed : Visibility.Visible, HorizontalAlignment = HorizontalAlignment.Left, Background = Kit.Border, Foreground = Kit.Bad, BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand };
+        var remove = new Button { Content = "Remove rule", Height = Kit.Ctl, Padding = new Thickness(12, 0, 12, 0), Visibility = r.Id == 0 ? Visibility.Collapsed : Visibility.Visible, HorizontalAlignment = HorizontalAlignment.Left, Background = Kit.Line, Foreground = Kit.Bad, BorderThickness = new Thickness(0), Cursor = System.Windows.Input.Cursors.Hand };
         remove.Click += (_, _) => { App.Data.DeleteRule(r.Id); DialogResult = true; };
 
         Title = r.Id == 0 ? "New rule" : "Edit rule";
         Width = 520; MinWidth = 480;
         Body = Kit.Stack(14,
             Kit.Header(r.Id == 0 ? "New rule" : "Edit rule", "A rule is on while its tests hold, and turns itself off a few seconds after they stop."),
-            Ux.Note("A rule needs every test to hold. For example a program while on battery, or a backup, or a download: each choice is a different rule, and Espresso picks the strongest rule that is holding."),
+            Ux.Banner("A rule needs every test to hold. For example a program while on battery, or a backup, or a download: each choice is a different rule, and Espresso picks the strongest rule that is holding.", Kit.Blue),
             Ux.Card("What do you want to be awake for?", null, Kit.Stack(10,
                 Kit.Stack(3, Kit.T("When"), kind),
                 programField = Kit.Stack(10,
                     Kit.Stack(3, Kit.T("Program"), running),
-                    Kit.Stack(3, Kit.Dim("Its file name, or part of it."), program)),
+                    Kit.Stack(3, Kit.T("Its file name, or part of it.", 12.5, Kit.Dim), program)),
                 modeField = Kit.Stack(3, Kit.T("How is it in use?"), mode),
                 directionField = Kit.Stack(3, Kit.T("Which kind of activity"), direction),
-                thresholdField = Kit.Stack(6, Kit.T("How much"), Kit.Row(threshold, unit)),
-                Kit.Row(Kit.Stack(3, Kit.T("Hold it for"), Kit.Row(sustain, Kit.Dim("seconds"), VerticalAlignment.Bottom)),
-                        Kit.Stack(3, Kit.T("Let it stop for"), Kit.Row(grace, Kit.Dim("seconds"), VerticalAlignment.Bottom))),
+                thresholdField = Kit.Stack(6, Kit.T("How much"), Kit.Line2(threshold, unit)),
+                Kit.Line2(Kit.Stack(3, Kit.T("Hold it for"), Kit.Line2(sustain, Kit.T("seconds", 12.5, Kit.Dim))),
+                        Kit.Stack(3, Kit.T("Let it stop for"), Kit.Line2(grace, Kit.T("seconds", 12.5, Kit.Dim)))),
                 mainsField)),
             Ux.Card("What should it do?", null, Kit.Stack(10, levels, note)),
             Ux.Card("What happens after", "Windows still sleeps at the end of the screen timeout, or on its own schedule, unless the keep-awake wake flag is switched off, because a program asking Windows to stay awake does not cover the whole session.", Kit.Stack(6, then)),
-            Kit.Stack(6, Kit.Row(
+            Kit.Stack(6, Kit.Line2(
                     remove,
-                    (Control)Kit.Btn("Save", Save), (Control)Kit.Btn("Cancel", () => DialogResult = false, secondary: true))));
+                    (Control)Kit.Btn("Save", Save, true), (Control)Kit.Btn("Cancel", () => DialogResult = false))));
 
         kind.Select((int)r.Kind);
         mode.Select((int)r.Mode);
         direction.Select((int)r.Direction);
         then.Select((int)r.Then);
         Show();
-        kind.Changed(Pick);
+        kind.Picked += Pick;
         Loaded += (_, _) => FillPrograms();
         _ = (presetFs, presetDl, presetBk, presetCpu, presetAv);
     }

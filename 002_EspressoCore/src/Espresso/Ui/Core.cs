@@ -251,6 +251,9 @@ public sealed class Picker : Border
 		MouseLeftButtonUp += (_, _) => _popup.IsOpen = true;
 	}
 
+	/// <summary>A picker holding <paramref name="options"/> from the start.</summary>
+	public Picker(IEnumerable<(string Text, long Value)> options, double width = 220) : this(width) => SetOptions(options);
+
 	/// <summary>Replaces the choices, keeping the value selected if it is among them.</summary>
 	public void SetOptions(IEnumerable<(string Text, long Value)> options, long? select = null)
 	{

@@ -1,0 +1,102 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
+using Espresso.Core;
+
+namespace Espresso.Ui;
+
+/// <summary>The 60-second warning before a sleep, hibernate, shut down or lock, with Cancel.</summary>
+public sealed class Countdown : Window
+{
+	static Countdown? _showing;
+	readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
+	readonly TextBlock _text = Kit.T("", 15, bold: true);
+	readonly Then _then;
+	readonly bool _tryOut;
+	int _left = 60;
+
+	Countdown(Then then, string why, bool tryOut)
+	{
+		_then = then;
+		_tryOut = tryOut;
+		WindowStyle = WindowStyle.None;
+		AllowsTransparency = true;
+		Background = Brushes.Transparent;
+		ShowInTaskbar = false;
+		ShowActivated = false;
+		Topmost = true;
+		SizeToContent = SizeToContent.WidthAndHeight;
+		ResizeMode = ResizeMode.NoResize;
+		WindowStartupLocation = WindowStartupLocation.CenterScreen;
+		FontFamily = new FontFamily("Segoe UI");
+
+		var cup = MainWindow.Logo(36);
+		cup.Margin = new Thickness(0, 0, 12, 0);
+		cup.VerticalAlignment = VerticalAlignment.Top;
+
+		var cancel = Kit.Btn("Cancel", Close, primary: true);
+		cancel.Margin = new Thickness(0, 10, 0, 0);
+
+		var row = new StackPanel { Orientation = Orientation.Horizontal };
+		row.Children.Add(cup);
+		row.Children.Add(Kit.Stack(2, _text, Kit.T(why, 12.5, Kit.Dim), cancel));
+		Content = new Border
+		{
+			Background = Kit.Panel, BorderBrush = Kit.Line, BorderThickness = new Thickness(1),
+			CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 14, 18, 14), Margin = new Thickness(12),
+			Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 16, ShadowDepth = 2, Opacity = 0.35 },
+			Child = row,
+		};
+
+		_timer.Tick += (_, _) => Tick();
+		// Cancel, Alt+F4 and a newer warning all close it before zero.
+		Closed += (_, _) =>
+		{
+			_timer.Stop();
+			if (_showing == this) _showing = null;
+			if (_left > 0) Log.Write($"Warning cancelled: the PC will not {Words.Of(_then)}.");
+		};
+		Say();
+	}
+
+	/// <summary>Warns, then runs <paramref name="then"/>, unless the PC is in use or still held; a try-out runs nothing.</summary>
+	public static void Start(Then then, string why, bool tryOut = false)
+	{
+		if (!tryOut)
+		{
+			var idle = Actions.SinceInput();
+			if (!App.Cfg.ActEvenIfInUse && idle < TimeSpan.FromMinutes(App.Cfg.InputMinutes))
+			{
+				Log.Write($"Skipped {Words.Of(then)}: the keyboard or mouse was used {Words.Span(idle)} ago ({why}).");
+				return;
+			}
+			if (App.Engine.Now.Holding)
+			{
+				Log.Write($"Skipped {Words.Of(then)}: something else is still keeping the PC awake ({why}).");
+				return;
+			}
+		}
+		_showing?.Close();
+		Log.Write($"Warning shown: the PC will {Words.Of(then)} in 60 s ({why}).");
+		_showing = new Countdown(then, why, tryOut);
+		_showing.Show();
+		_showing._timer.Start();
+		try { System.Media.SystemSounds.Exclamation.Play(); } catch { }
+	}
+
+	void Say()
+	{
+		_text.Text = $"The PC will {Words.Of(_then)} in {_left} s";
+		Title = "Espresso: " + _text.Text;
+	}
+
+	void Tick()
+	{
+		if (--_left > 0) { Say(); return; }
+		Close();
+		if (_tryOut) { Log.Write("The try-out of the warning ended; nothing was done."); return; }
+		if (App.Engine.Now.Holding) { Log.Write($"Skipped {Words.Of(_then)}: something is keeping the PC awake again."); return; }
+		Actions.Run(_then);
+	}
+}
