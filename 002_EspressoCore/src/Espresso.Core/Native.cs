@@ -60,8 +60,8 @@ public static class Native
     [DllImport("user32.dll")]
     public static extern nint GetForegroundWindow();
 
-    [DllImport("user32.dll")]
-    public static extern nint GetShellWindow();
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    public static extern int GetClassName(nint hwnd, System.Text.StringBuilder name, int size);
 
     [DllImport("user32.dll")]
     public static extern uint GetWindowThreadProcessId(nint hwnd, out int pid);

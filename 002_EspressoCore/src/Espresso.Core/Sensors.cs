@@ -97,7 +97,8 @@ public sealed class Sensors : IDisposable
     static void Front(Reading r)
     {
         var hwnd = Native.GetForegroundWindow();
-        if (hwnd == 0 || hwnd == Native.GetShellWindow()) return;
+        var kind = new System.Text.StringBuilder(16);
+        if (hwnd == 0 || Native.GetClassName(hwnd, kind, kind.Capacity) > 0 && kind.ToString() is "Progman" or "WorkerW") return; // the desktop
         Native.GetWindowThreadProcessId(hwnd, out var pid);
         try
         {

@@ -15,7 +15,6 @@ public sealed class Tray : IDisposable
 	{
 		_icon.ContextMenuStrip = _menu;
 		_icon.MouseClick += (_, e) => { if (e.Button == Forms.MouseButtons.Left) App.Engine.Toggle(App.Cfg.Level); };
-		_icon.DoubleClick += (_, _) => Open();
 		_menu.Opening += (_, _) => Menu();
 		Paint();
 	}
