@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media;
 using System.Windows.Threading;
 using Espresso.Core;
 
@@ -20,34 +19,10 @@ public sealed class Countdown : Window
 	{
 		_then = then;
 		_tryOut = tryOut;
-		WindowStyle = WindowStyle.None;
-		AllowsTransparency = true;
-		Background = Brushes.Transparent;
-		ShowInTaskbar = false;
-		ShowActivated = false;
-		Topmost = true;
-		SizeToContent = SizeToContent.WidthAndHeight;
-		ResizeMode = ResizeMode.NoResize;
 		WindowStartupLocation = WindowStartupLocation.CenterScreen;
-		FontFamily = new FontFamily("Segoe UI");
-
-		var cup = MainWindow.Logo(36);
-		cup.Margin = new Thickness(0, 0, 12, 0);
-		cup.VerticalAlignment = VerticalAlignment.Top;
-
 		var cancel = Kit.Btn("Cancel", Close, primary: true);
 		cancel.Margin = new Thickness(0, 10, 0, 0);
-
-		var row = new StackPanel { Orientation = Orientation.Horizontal };
-		row.Children.Add(cup);
-		row.Children.Add(Kit.Stack(2, _text, Kit.T(why, 12.5, Kit.Dim), cancel));
-		Content = new Border
-		{
-			Background = Kit.Panel, BorderBrush = Kit.Line, BorderThickness = new Thickness(1),
-			CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 14, 18, 14), Margin = new Thickness(12),
-			Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 16, ShadowDepth = 2, Opacity = 0.35 },
-			Child = row,
-		};
+		Kit.Popup(this, Kit.Stack(2, _text, Kit.T(why, 12.5, Kit.Dim), cancel));
 
 		_timer.Tick += (_, _) => Tick();
 		// Cancel, Alt+F4 and a newer warning all close it before zero.

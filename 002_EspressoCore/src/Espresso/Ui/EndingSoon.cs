@@ -25,20 +25,7 @@ public sealed class EndingSoon : Window
     EndingSoon(DateTime until)
     {
         _until = until;
-        WindowStyle = WindowStyle.None;
-        AllowsTransparency = true;
-        Background = Brushes.Transparent;
-        ShowInTaskbar = false;
-        ShowActivated = false;
-        Topmost = true;
-        SizeToContent = SizeToContent.WidthAndHeight;
-        ResizeMode = ResizeMode.NoResize;
         Title = "Espresso: ending soon";
-        FontFamily = new FontFamily("Segoe UI");
-
-        var cup = MainWindow.Logo(36);
-        cup.Margin = new Thickness(0, 0, 12, 0);
-        cup.VerticalAlignment = VerticalAlignment.Top;
 
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         foreach (var (label, minutes) in new[] { ("+30 min", 30), ("+1 hour", 60) })
@@ -55,25 +42,7 @@ public sealed class EndingSoon : Window
         text.Children.Add(Kit.T($"After {until:HH:mm} Windows may sleep as usual.", 12.5, Kit.Dim));
         text.Children.Add(buttons);
 
-        var row = new StackPanel { Orientation = Orientation.Horizontal };
-        row.Children.Add(cup);
-        row.Children.Add(text);
-        Content = new Border
-        {
-            Background = Kit.Panel,
-            BorderBrush = Kit.Line,
-            BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(12),
-            Padding = new Thickness(16, 14, 18, 14),
-            Margin = new Thickness(12),
-            Effect = new System.Windows.Media.Effects.DropShadowEffect
-            {
-                BlurRadius = 16,
-                ShadowDepth = 2,
-                Opacity = 0.35
-            },
-            Child = row
-        };
+        Kit.Popup(this, text);
 
         _timer.Tick += (_, _) => Tick();
         Closed += (_, _) => { _timer.Stop(); if (_showing == this) _showing = null; };

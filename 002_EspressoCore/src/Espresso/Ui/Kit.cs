@@ -106,6 +106,34 @@ public static class Kit
 		Padding = new Thickness(padding), Child = body,
 	};
 
+	/// <summary>Makes <paramref name="window"/> a borderless card on top, the cup beside <paramref name="body"/>, that does not take the focus when shown.</summary>
+	public static void Popup(Window window, UIElement body)
+	{
+		window.WindowStyle = WindowStyle.None;
+		window.AllowsTransparency = true;
+		window.Background = Brushes.Transparent;
+		window.ShowInTaskbar = false;
+		window.ShowActivated = false;
+		window.Topmost = true;
+		window.SizeToContent = SizeToContent.WidthAndHeight;
+		window.ResizeMode = ResizeMode.NoResize;
+		window.FontFamily = new FontFamily("Segoe UI");
+
+		var cup = MainWindow.Logo(36);
+		cup.Margin = new Thickness(0, 0, 12, 0);
+		cup.VerticalAlignment = VerticalAlignment.Top;
+		var row = new StackPanel { Orientation = Orientation.Horizontal };
+		row.Children.Add(cup);
+		row.Children.Add(body);
+		window.Content = new Border
+		{
+			Background = Panel, BorderBrush = Line, BorderThickness = new Thickness(1),
+			CornerRadius = new CornerRadius(12), Padding = new Thickness(16, 14, 18, 14), Margin = new Thickness(12),
+			Effect = new System.Windows.Media.Effects.DropShadowEffect { BlurRadius = 16, ShadowDepth = 2, Opacity = 0.35 },
+			Child = row,
+		};
+	}
+
 	public static Button Btn(string text, Action click, bool primary = false)
 	{
 		var button = new Button
