@@ -1,4 +1,5 @@
 using System.Diagnostics.Eventing.Reader;
+using System.Globalization;
 
 namespace Espresso.Core;
 
@@ -16,7 +17,7 @@ public static class SleepLog
             "*[System[((Provider[@Name='Microsoft-Windows-Kernel-Power'] and EventID=42)" +
             " or (Provider[@Name='Microsoft-Windows-Power-Troubleshooter'] and EventID=1)" +
             " or (Provider[@Name='Microsoft-Windows-Kernel-General'] and (EventID=12 or EventID=13)))" +
-            $" and TimeCreated[@SystemTime>='{since.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.000Z}']]]");
+            $" and TimeCreated[@SystemTime>='{since.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.000Z", CultureInfo.InvariantCulture)}']]]");
         var found = new List<PowerEvent>();
         using var reader = new EventLogReader(query);
         for (var e = reader.ReadEvent(); e != null; e = reader.ReadEvent())

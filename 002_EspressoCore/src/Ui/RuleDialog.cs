@@ -153,6 +153,7 @@ public sealed class RuleDialog : Dialog
         Body = Kit.Stack(14,
             Kit.Header(r.Id == 0 ? "New rule" : "Edit rule", "A rule is on while its tests hold, and turns itself off a few seconds after they stop."),
             Ux.Banner("A rule needs every test to hold. For example a program while on battery, or a backup, or a download: each choice is a different rule, and Espresso picks the strongest rule that is holding.", Kit.Blue),
+            Ux.Card("Start from a ready-made rule", null, Kit.Stack(6, presetFs, presetDl, presetBk, presetCpu, presetAv)),
             Ux.Card("What do you want to be awake for?", null, Kit.Stack(10,
                 Kit.Stack(3, Kit.T("When"), kind),
                 programField = Kit.Stack(10,
@@ -163,6 +164,7 @@ public sealed class RuleDialog : Dialog
                 thresholdField = Kit.Stack(6, Kit.T("How much"), Kit.Line2(threshold, unit)),
                 Kit.Line2(Kit.Stack(3, Kit.T("Hold it for"), Kit.Line2(sustain, Kit.T("seconds", 12.5, Kit.Dim))),
                         Kit.Stack(3, Kit.T("Let it stop for"), Kit.Line2(grace, Kit.T("seconds", 12.5, Kit.Dim)))),
+                Kit.Stack(3, Kit.T("Name"), name),
                 mainsField)),
             Ux.Card("What should it do?", null, Kit.Stack(10, levels, note)),
             Ux.Card("What happens after", "Windows still sleeps at the end of the screen timeout, or on its own schedule, unless the keep-awake wake flag is switched off, because a program asking Windows to stay awake does not cover the whole session.", Kit.Stack(6, then)),
@@ -177,6 +179,5 @@ public sealed class RuleDialog : Dialog
         Show();
         kind.Picked += Pick;
         Loaded += (_, _) => FillPrograms();
-        _ = (presetFs, presetDl, presetBk, presetCpu, presetAv);
     }
 }
