@@ -74,9 +74,17 @@ public sealed class MintClient
         {
             throw new UpdateVerificationException("The update information is for another product.");
         }
+        if (SignedToken.Text(manifest, "channel") != _options.Channel)
+        {
+            throw new UpdateVerificationException("The update information is for another channel.");
+        }
 
         string Need(string name) => SignedToken.Text(manifest, name)
             ?? throw new UpdateVerificationException("The update information is incomplete.");
+        if (!Version.TryParse(Need("version"), out Version? offered) || !Version.TryParse(_options.AppVersion, out Version? mine) || offered <= mine)
+        {
+            throw new UpdateVerificationException("The update information is not for a newer version.");
+        }
         long size = manifest.TryGetProperty("size", out JsonElement s) && s.TryGetInt64(out long n) ? n : 0;
         return new UpdateCheck(new UpdateInfo(Need("version"), size, SignedToken.Text(manifest, "notes") ?? "",
             new Uri(_http.BaseAddress!, Need("url")), Need("sha256")));
