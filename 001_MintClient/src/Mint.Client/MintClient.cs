@@ -81,12 +81,13 @@ public sealed class MintClient
 
         string Need(string name) => SignedToken.Text(manifest, name)
             ?? throw new UpdateVerificationException("The update information is incomplete.");
-        if (!Version.TryParse(Need("version"), out Version? offered) || !Version.TryParse(_options.AppVersion, out Version? mine) || offered <= mine)
+        string version = Need("version");
+        if (!Version.TryParse(version, out Version? offered) || !Version.TryParse(_options.AppVersion, out Version? mine) || offered <= mine)
         {
             throw new UpdateVerificationException("The update information is not for a newer version.");
         }
         long size = manifest.TryGetProperty("size", out JsonElement s) && s.TryGetInt64(out long n) ? n : 0;
-        return new UpdateCheck(new UpdateInfo(Need("version"), size, SignedToken.Text(manifest, "notes") ?? "",
+        return new UpdateCheck(new UpdateInfo(version, size, SignedToken.Text(manifest, "notes") ?? "",
             new Uri(_http.BaseAddress!, Need("url")), Need("sha256")));
     }
 
