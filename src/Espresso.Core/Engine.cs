@@ -1,5 +1,3 @@
-using System.Runtime;
-
 namespace Espresso.Core;
 
 /// Espresso's brain: holds the PC awake while a session runs, a schedule is
@@ -218,11 +216,11 @@ public sealed class Engine : IDisposable
                 foreach (var rule in rules)
                 {
                     if (!_states.TryGetValue(rule.Id, out var state)) _states[rule.Id] = state = new RuleState();
-                    var (true_, detail) = Judge(rule, reading);
+                    var (isTrue, detail) = Judge(rule, reading);
                     var power = !rule.MainsOnly || reading.Mains;
-                    if (rule.MainsOnly && !power) true_ = false;
+                    if (rule.MainsOnly && !power) isTrue = false;
 
-                    if (true_)
+                    if (isTrue)
                     {
                         state.FalseSince = null;
                         state.TrueSince ??= now;
@@ -255,11 +253,11 @@ public sealed class Engine : IDisposable
                     status[rule.Id] = !power
                         ? "Waiting for mains power"
                         : state.Active
-                            ? state.FalseSince is { } since
-                                ? $"Keeping the PC awake for another {Math.Max(0, rule.GraceSeconds - (int)(now - since).TotalSeconds)} s (grace period; {detail})"
+                            ? state.FalseSince is { } falseSince
+                                ? $"Keeping the PC awake for another {Math.Max(0, rule.GraceSeconds - (int)(now - falseSince).TotalSeconds)} s (grace period; {detail})"
                                 : $"Keeping the PC awake ({detail})"
-                            : state.TrueSince is { } since2
-                                ? $"True for {(int)(now - since2).TotalSeconds} s of {rule.SustainSeconds} ({detail})"
+                            : state.TrueSince is { } trueSince
+                                ? $"True for {(int)(now - trueSince).TotalSeconds} s of {rule.SustainSeconds} ({detail})"
                                 : $"Not true now ({detail})";
                 }
                 foreach (var gone in _states.Keys.Except(rules.Select(r => r.Id)).ToList()) _states.Remove(gone);
@@ -293,7 +291,7 @@ public sealed class Engine : IDisposable
             }
 
             // ---- Decide ----
-            DateTime? until2 = null;
+            DateTime? firstUntil = null;
             var level = Level.System;
             string sentence;
 
@@ -301,18 +299,18 @@ public sealed class Engine : IDisposable
             {
                 level = active.Max(s => s.Level);
                 var first = active[0];
-                until2 = first.Until;
+                firstUntil = first.Until;
 
                 sentence = first.Kind switch
                 {
-                    "manual" => $"Awake {(first.Until is { } u ? $"until {Clock12(u, now)}" : "until you stop it")} — {Words.Of(level)}",
-                    "schedule" => $"Awake on schedule: {first.Name}, until {Clock12(first.Until!.Value, now)} — {Words.Of(level)}",
+                    "manual" => $"Awake {(first.Until is { } u ? $"until {ClockTime(u, now)}" : "until you stop it")} — {Words.Of(level)}",
+                    "schedule" => $"Awake on schedule: {first.Name}, until {ClockTime(first.Until!.Value, now)} — {Words.Of(level)}",
                     _ => $"Awake because: {string.Join("; ", active.Where(s => s.Kind == "rule").Select(s => Words.LowerFirst(s.Name) + (s.Detail == "" ? "" : ", " + s.Detail)))} — {Words.Of(level)}"
                 };
                 var reason = first.Kind switch
                 {
-                    "manual" => first.Until is { } u2
-                        ? $"Espresso: kept awake until {u2:HH:mm}, as asked"
+                    "manual" => first.Until is { } end
+                        ? $"Espresso: kept awake until {end:HH:mm}, as asked"
                         : "Espresso: kept awake until stopped, as asked",
                     "schedule" => $"Espresso: schedule \"{first.Name}\" until {first.Until:HH:mm}",
                     _ => $"Espresso: rule \"{first.Name}\""
@@ -327,19 +325,18 @@ public sealed class Engine : IDisposable
                 if (_power.Holding) Log.Write("Released: nothing is keeping the PC awake any more. Windows sleeps as usual.");
                 _power.Release();
                 CloseHold();
-                var s = saving ? $"Switched off: battery at {reading.Battery}%, below the {settings.BatteryPercent}% guard." :
+                sentence = saving ? $"Switched off: battery at {reading.Battery}%, below the {settings.BatteryPercent}% guard." :
                         _paused ? "Stopped. Schedules and rules that are active now are set aside until they next start." :
                         Snapshot.Idle.Sentence;
-                sentence = s;
                 if (fire != null) due = fire.Value;
             }
 
             wait = 5000;
             if (rules.Count > 0) wait = 2000;
             foreach (var s in active)
-                if (s.Until is { } u3) wait = Math.Min(wait, Math.Max(50, (int)(u3 - now).TotalMilliseconds + 20));
+                if (s.Until is { } end) wait = Math.Min(wait, Math.Max(50, (int)(end - now).TotalMilliseconds + 20));
 
-            snapshot = new Snapshot(active.Count > 0, level, sentence, until2, active, _paused, saving, _manual != null, _manual?.Then ?? Then.Nothing, status, reading);
+            snapshot = new Snapshot(active.Count > 0, level, sentence, firstUntil, active, _paused, saving, _manual != null, _manual?.Then ?? Then.Nothing, status, reading);
         }
 
         Publish(snapshot);
@@ -347,7 +344,7 @@ public sealed class Engine : IDisposable
         return wait;
     }
 
-    private static string Clock12(DateTime t, DateTime now) =>
+    private static string ClockTime(DateTime t, DateTime now) =>
         t.Date == now.Date ? t.ToString("HH:mm") : t.ToString("ddd HH:mm");
 
     private static (bool, string) Judge(Rule rule, Reading r)
