@@ -44,7 +44,7 @@ public class Dialog : Window
 	{
 		var d = new Dialog { Title = title };
 		d.Body = Kit.Stack(14, Kit.T(title, 18, bold: true), Kit.T(text, 13, Kit.Fg, wrap: true),
-			Kit.Line2(Kit.Btn(yes, () => d.DialogResult = true, true), Kit.Btn("Cancel", () => d.DialogResult = false)));
+			Kit.Row(Kit.Btn(yes, () => d.DialogResult = true, true), Kit.Btn("Cancel", () => d.DialogResult = false)));
 		return d.ShowDialog() == true;
 	}
 }

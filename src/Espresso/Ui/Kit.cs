@@ -62,7 +62,7 @@ public static class Kit
 	}
 
 	/// <summary>Things side by side, centred on one line; a string is dim text.</summary>
-	public static StackPanel Line2(params object[] parts)
+	public static StackPanel Row(params object[] parts)
 	{
 		var row = new StackPanel { Orientation = Orientation.Horizontal };
 		foreach (var part in parts)
@@ -80,7 +80,7 @@ public static class Kit
 	{
 		var bar = new DockPanel();
 		if (lead != null) { DockPanel.SetDock(lead, Dock.Left); bar.Children.Add(lead); }
-		var right = Line2(actions);
+		var right = Row(actions);
 		DockPanel.SetDock(right, Dock.Right);
 		bar.Children.Add(right);
 		bar.Children.Add(body);

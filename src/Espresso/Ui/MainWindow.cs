@@ -22,7 +22,7 @@ public sealed class MainWindow : Window
 		FontFamily = new FontFamily("Segoe UI");
 		Icon = Logo(32).Source;
 
-		var brand = Kit.Line2(Logo(30), Kit.T("Espresso", 17, bold: true));
+		var brand = Kit.Row(Logo(30), Kit.T("Espresso", 17, bold: true));
 		brand.Margin = new Thickness(18, 20, 0, 22);
 		foreach (var page in _pages)
 		{

@@ -111,7 +111,7 @@ public sealed class NowPage : PageBase
 
         var go = Kit.Btn("Start", StartCustom, true);
         _amount.KeyDown += (_, e) => { if (e.Key == Key.Enter) StartCustom(); };
-        var custom = Kit.Line2(_mode, _amount, _unit, go);
+        var custom = Kit.Row(_mode, _amount, _unit, go);
 
         _then = new Tiles(
             [
@@ -140,7 +140,7 @@ public sealed class NowPage : PageBase
         var others = Kit.Link("Check what else is keeping this PC awake…", async () => await CheckOthers(), 12.5);
         others.ToolTip = "Windows keeps a list of every program and driver that is preventing sleep, and shows it only to an administrator, so Windows asks for permission. Espresso only reads the list.";
         others.Margin = new(24, 0, 0, 0);
-        var footer = Kit.Line2(Ux.Icon("\uE946", 14, Kit.Accent), limits, others);
+        var footer = Kit.Row(Ux.Icon("\uE946", 14, Kit.Accent), limits, others);
 
         Content = Kit.Stack(14,
             Kit.Card(top, 24),

@@ -15,7 +15,7 @@ public sealed class ProfilesPage : PageBase
     public ProfilesPage()
     {
         Content = Kit.Stack(14,
-            Kit.Card(Kit.Line2(Kit.T("A level and a set of rules under one name.", 13.5, Kit.Dim), Ux.Info("Profiles", "Applying a profile switches on exactly its rules and makes its level the one a click on the tray icon starts with. Profiles are also on the Now page and in the notification-area menu.")), 16),
+            Kit.Card(Kit.Row(Kit.T("A level and a set of rules under one name.", 13.5, Kit.Dim), Ux.Info("Profiles", "Applying a profile switches on exactly its rules and makes its level the one a click on the tray icon starts with. Profiles are also on the Now page and in the notification-area menu.")), 16),
             _list,
             Kit.Btn("New profile from what is on now", () =>
             {

@@ -161,14 +161,14 @@ public sealed class RuleDialog : Dialog
                     Kit.Stack(3, Kit.T("Its file name, or part of it.", 12.5, Kit.Dim), program)),
                 modeField = Kit.Stack(3, Kit.T("How is it in use?"), mode),
                 directionField = Kit.Stack(3, Kit.T("Which kind of activity"), direction),
-                thresholdField = Kit.Stack(6, Kit.T("How much"), Kit.Line2(threshold, unit)),
-                Kit.Line2(Kit.Stack(3, Kit.T("Hold it for"), Kit.Line2(sustain, Kit.T("seconds", 12.5, Kit.Dim))),
-                        Kit.Stack(3, Kit.T("Let it stop for"), Kit.Line2(grace, Kit.T("seconds", 12.5, Kit.Dim)))),
+                thresholdField = Kit.Stack(6, Kit.T("How much"), Kit.Row(threshold, unit)),
+                Kit.Row(Kit.Stack(3, Kit.T("Hold it for"), Kit.Row(sustain, Kit.T("seconds", 12.5, Kit.Dim))),
+                        Kit.Stack(3, Kit.T("Let it stop for"), Kit.Row(grace, Kit.T("seconds", 12.5, Kit.Dim)))),
                 Kit.Stack(3, Kit.T("Name"), name),
                 mainsField)),
             Ux.Card("What should it do?", null, Kit.Stack(10, levels, note)),
             Ux.Card("What happens after", "Windows still sleeps at the end of the screen timeout, or on its own schedule, unless the keep-awake wake flag is switched off, because a program asking Windows to stay awake does not cover the whole session.", Kit.Stack(6, then)),
-            Kit.Stack(6, Kit.Line2(
+            Kit.Stack(6, Kit.Row(
                     remove,
                     (Control)Kit.Btn("Save", Save, true), (Control)Kit.Btn("Cancel", () => DialogResult = false))));
 

@@ -16,7 +16,7 @@ public sealed class RulesPage : PageBase
 	public RulesPage()
 	{
 		Content = Kit.Stack(14,
-			Kit.Card(Kit.Line2(Kit.T("Keep the PC awake while something is going on.", 13.5, Kit.Dim), Ux.Info("Rules", "A rule that is switched on keeps the PC awake while its test holds, for example while a download runs or a program is full-screen, and lets it go a little after the test stops holding. A rule can also put the PC to sleep, hibernate, shut it down or lock it when it ends.")), 16),
+			Kit.Card(Kit.Row(Kit.T("Keep the PC awake while something is going on.", 13.5, Kit.Dim), Ux.Info("Rules", "A rule that is switched on keeps the PC awake while its test holds, for example while a download runs or a program is full-screen, and lets it go a little after the test stops holding. A rule can also put the PC to sleep, hibernate, shut it down or lock it when it ends.")), 16),
 			Kit.Card(_list, 16),
 			Kit.Btn("New rule", () => Edit(new Rule { Enabled = true })));
 		App.StateChanged += () => { if (IsVisible) Render(); };

@@ -16,7 +16,7 @@ public sealed class SchedulesPage : PageBase
 	public SchedulesPage()
 	{
 		Content = Kit.Stack(14,
-			Kit.Card(Kit.Line2(Kit.T("Keep the PC awake at the same times every day.", 13.5, Kit.Dim), Ux.Info("Schedules", "A schedule that is switched on keeps the PC awake every day from its first time to its second. It may run past midnight, such as 22:00 to 06:00; the same time twice means the whole day.")), 16),
+			Kit.Card(Kit.Row(Kit.T("Keep the PC awake at the same times every day.", 13.5, Kit.Dim), Ux.Info("Schedules", "A schedule that is switched on keeps the PC awake every day from its first time to its second. It may run past midnight, such as 22:00 to 06:00; the same time twice means the whole day.")), 16),
 			Kit.Card(_list, 16),
 			Kit.Btn("New schedule", () => Edit(new Schedule { Name = "Working hours" })));
 		App.StateChanged += () => { if (IsVisible) Render(); };
@@ -92,7 +92,7 @@ public sealed class ScheduleDialog : Dialog
 		Body = Kit.Stack(14,
 			Kit.Header(Title, "Keeps the PC awake every day between two times. The same time twice means the whole day."),
 			Kit.Stack(3, Kit.T("Name"), name),
-			Kit.Stack(3, Kit.T("Every day from"), Kit.Line2(from, "to", to)),
+			Kit.Stack(3, Kit.T("Every day from"), Kit.Row(from, "to", to)),
 			Kit.Stack(6, Kit.T("How awake"), Ux.Levels(level, l => level = l)),
 			note,
 			Kit.Bar(new Border(), remove, Kit.Btn("Cancel", () => DialogResult = false), Kit.Btn("Save", Save, true)));

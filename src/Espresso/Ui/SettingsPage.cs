@@ -66,9 +66,9 @@ public sealed class SettingsPage : PageBase
 			Ux.Card("Shortcut", "Click the shortcut, then press the new combination: at least one of Ctrl, Alt, Shift or Win, plus a key. Esc leaves it as it is; Backspace switches it off.",
 				Stack(12, Field("Switch keep-awake on or off", _toggle), _keysNote)),
 			Ux.Card("Battery guard", "Below this level, on battery, Espresso lets go of the PC whatever else is active: a session started by hand ends, and schedules and rules wait until the charger is back or the battery is above the level again.",
-				Stack(10, _guard, Line2("Below", _percent, "percent, while on battery"), _battery)),
+				Stack(10, _guard, Row("Below", _percent, "percent, while on battery"), _battery)),
 			Ux.Card("Before a \"then do this\" action", "Either way, a 60-second warning with a Cancel button and a sound always comes first, so a PC someone is using is never shut down under them.",
-				Stack(10, Line2("Skip it if the keyboard or mouse was used in the last", _minutes, "minutes"), _evenIfInUse)),
+				Stack(10, Row("Skip it if the keyboard or mouse was used in the last", _minutes, "minutes"), _evenIfInUse)),
 			Ux.Card("Start-up", "Espresso waits in the notification area. It needs no administrator rights and uses no Windows service. A session started by hand does not carry over a restart.", _autostart),
 			Ux.Card("Install count", null, counting),
 			Ux.Card("About this installation", null, _about));
