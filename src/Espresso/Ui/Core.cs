@@ -120,14 +120,14 @@ public static class Ux
 
 	/// <summary>The two ways of keeping the machine awake.</summary>
 	public static StackPanel Levels(Level initial, Action<Level> pick)
-		=> Kit.Pills(new[] { ("Keep the PC awake; the screen may turn off", 1), ("Keep the screen on too", 2) },
+		=> Kit.Pills(new[] { ("Keep the PC awake; the screen may turn off", (int)Level.System), ("Keep the screen on too", (int)Level.Display) },
 			(int)initial, v => pick((Level)v));
 
 	/// <summary>Selects the pill matching <paramref name="level"/> — for when a second instance changed it.</summary>
 	public static void SetLevel(StackPanel pills, Level level) => Kit.SetPill(pills, (int)level);
 
 	/// <summary>What happens once time or a listed process runs out.</summary>
-	public static (string, long)[] ThenOptions => [("Do nothing", 0), ("Sleep", 1), ("Hibernate", 2), ("Shut down", 3), ("Lock", 4)];
+	public static (string, long)[] ThenOptions => [("Do nothing", (long)Then.Nothing), ("Sleep", (long)Then.Sleep), ("Hibernate", (long)Then.Hibernate), ("Shut down", (long)Then.Shutdown), ("Lock", (long)Then.Lock)];
 
 	/// <summary>A row of a list being watched: switch on the left, name &amp; note in the middle, Edit on the right.</summary>
 	/// <param name="glyph">The item&apos;s icon - omitted when there is none.</param>

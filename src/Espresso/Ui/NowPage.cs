@@ -81,8 +81,8 @@ public sealed class NowPage : PageBase
 
         _levels = new Tiles(
             [
-                ("\uE977", "PC awake", "Keep the PC awake; the screen may turn off. For downloads, backups and overnight jobs.", 1L),
-                ("\uE7F4", "Screen on too", "Keep the screen on as well. For reading, presenting and watching something.", 2L),
+                ("\uE977", "PC awake", "Keep the PC awake; the screen may turn off. For downloads, backups and overnight jobs.", (long)Level.System),
+                ("\uE7F4", "Screen on too", "Keep the screen on as well. For reading, presenting and watching something.", (long)Level.Display),
             ],
             150, 30, (long)App.Cfg.Level);
         _levels.Clicked += v =>
@@ -115,18 +115,18 @@ public sealed class NowPage : PageBase
 
         _then = new Tiles(
             [
-                ("\uE711", "Nothing", "When a timed session ends, just let the PC sleep as usual.", (long)Espresso.Core.Then.Nothing),
-                ("\uE708", "Sleep", "Put the PC to sleep when a timed session ends.", (long)Espresso.Core.Then.Sleep),
-                ("\uE7B8", "Hibernate", "Hibernate the PC when a timed session ends.", (long)Espresso.Core.Then.Hibernate),
-                ("\uE7E8", "Shut down", "Shut the PC down when a timed session ends.", (long)Espresso.Core.Then.Shutdown),
-                ("\uE72E", "Lock", "Lock the PC when a timed session ends.", (long)Espresso.Core.Then.Lock),
+                ("\uE711", "Nothing", "When a timed session ends, just let the PC sleep as usual.", (long)Then.Nothing),
+                ("\uE708", "Sleep", "Put the PC to sleep when a timed session ends.", (long)Then.Sleep),
+                ("\uE7B8", "Hibernate", "Hibernate the PC when a timed session ends.", (long)Then.Hibernate),
+                ("\uE7E8", "Shut down", "Shut the PC down when a timed session ends.", (long)Then.Shutdown),
+                ("\uE72E", "Lock", "Lock the PC when a timed session ends.", (long)Then.Lock),
             ],
-            86, 20, (long)Espresso.Core.Then.Nothing);
+            86, 20, (long)Then.Nothing);
         _then.Clicked += v => _then.Select(v);
         var afterRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new(0, 4, 0, 10) };
         afterRow.Children.Add(Kit.T("When a timed session ends", 13, Kit.Dim));
         afterRow.Children.Add(Ux.Info("Before an action", "A sleep, hibernate, shut down or lock always comes after a 60-second warning on screen, with a Cancel button and a sound. It is skipped if the keyboard or mouse was used in the last few minutes (see Settings), and if something else is still keeping the PC awake."));
-        var tryWarning = Kit.Link("Try the warning", () => Countdown.Start(Espresso.Core.Then.Sleep, "This is a try-out of the warning", true), 12.5);
+        var tryWarning = Kit.Link("Try the warning", () => Countdown.Start(Then.Sleep, "This is a try-out of the warning", true), 12.5);
         tryWarning.Margin = new(14, 0, 0, 0);
         tryWarning.VerticalAlignment = VerticalAlignment.Center;
         afterRow.Children.Add(tryWarning);
@@ -158,7 +158,7 @@ public sealed class NowPage : PageBase
     {
         Say("");
         _chosen = (chip, until);
-        App.Engine.StartManual(App.Cfg.Level, until, until == null ? Espresso.Core.Then.Nothing : (Espresso.Core.Then)_then.Selected.GetValueOrDefault());
+        App.Engine.StartManual(App.Cfg.Level, until, until == null ? Then.Nothing : (Then)_then.Selected.GetValueOrDefault());
         Render();
     }
 
@@ -221,7 +221,7 @@ public sealed class NowPage : PageBase
         _why.Text = state.Holding
             ? focus?.Kind switch
             {
-                "manual" => "Started by hand  ·  " + Words.Of(state.Level) + (state.Then == Espresso.Core.Then.Nothing ? "" : "  ·  then " + Words.Of(state.Then)),
+                "manual" => "Started by hand  ·  " + Words.Of(state.Level) + (state.Then == Then.Nothing ? "" : "  ·  then " + Words.Of(state.Then)),
                 "schedule" => $"Schedule: {focus.Name}, until {focus.Until:HH:mm}  ·  {Words.Of(state.Level)}",
                 _ => "Because: " + string.Join("; ", state.Sources.Where(s => s.Kind == "rule")
                     .Select(s => Words.LowerFirst(s.Name) + (s.Detail == "" ? "" : ", " + s.Detail))) + "  ·  " + Words.Of(state.Level),
