@@ -139,13 +139,13 @@ public static class Ux
 		var text = Kit.Stack(2, Kit.T(name, 14, bold: true), Kit.T(detail, 12.5, Kit.Dim, wrap: true));
 		if (live != null) { live.Margin = new Thickness(0, 2, 0, 0); text.Children.Add(live); }
 
-		var edit_ = Kit.Link("Edit", edit);
-		edit_.VerticalAlignment = VerticalAlignment.Center;
-		edit_.Margin = new Thickness(14, 0, 0, 0);
+		var editLink = Kit.Link("Edit", edit);
+		editLink.VerticalAlignment = VerticalAlignment.Center;
+		editLink.Margin = new Thickness(14, 0, 0, 0);
 
 		var row = new DockPanel();
 		DockPanel.SetDock(chip, Dock.Left);
-		DockPanel.SetDock(edit_, Dock.Right);
+		DockPanel.SetDock(editLink, Dock.Right);
 		row.Children.Add(chip);
 		if (glyph != null) // A picture of the thing being watched, tinted while it is switched on.
 		{
@@ -155,7 +155,7 @@ public static class Ux
 			DockPanel.SetDock(icon, Dock.Left);
 			row.Children.Add(icon);
 		}
-		row.Children.Add(edit_);
+		row.Children.Add(editLink);
 		row.Children.Add(text);
 
 		return new Border
@@ -371,9 +371,8 @@ public sealed class Table : Grid
 			for (var c = 0; c < _cols.Length && c < rows[r].Length; c++)
 			{
 				var text = rows[r][c];
-				var size = 12.5;
 				var fg = color?.Invoke(r, c) ?? (c == 0 ? Kit.Fg : Kit.Dim);
-				var cell = Kit.T(text, size, fg, wrap: wrap);
+				var cell = Kit.T(text, 12.5, fg, wrap: wrap);
 				cell.IsHitTestVisible = click == null; // Clicks on a cell should reach the row behind it.
 				Add(cell, r + 1, c, 7, 0);
 			}

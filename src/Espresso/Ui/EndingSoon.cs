@@ -30,8 +30,7 @@ public sealed class EndingSoon : Window
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
         foreach (var (label, minutes) in new[] { ("+30 min", 30), ("+1 hour", 60) })
         {
-            var m = minutes;
-            var add = Kit.Btn(label, () => { App.Engine.Extend(m); Close(); });
+            var add = Kit.Btn(label, () => { App.Engine.Extend(minutes); Close(); });
             add.Margin = new Thickness(0, 0, 8, 0);
             buttons.Children.Add(add);
         }

@@ -101,8 +101,7 @@ public sealed class HistoryPage : PageBase
         _power.SetRows(recent.Select(e => new[] { e.At.ToString("ddd d MMM, HH:mm:ss"), e.What, e.Detail }).ToList(),
             (r, c) => c == 1 ? (recent[r].Down ? Kit.Blue : Kit.Good) : c == 0 ? Kit.Fg : Kit.Dim, _loaded ? "No sleep or wake entries yet." : "Reading Windows' event log…");
 
-        var hs = holds.Take(80).ToList();
-        _holds.SetRows(hs.Select(h => new[] { Fmt.Local(h.Started).ToString("ddd d MMM, HH:mm"), Fmt.Local(h.Ended).ToString("HH:mm"), Words.Hours(h.Ended - h.Started), h.Source + "  ·  " + Words.Of(h.Level) }).ToList(),
+        _holds.SetRows(holds.Take(80).Select(h => new[] { Fmt.Local(h.Started).ToString("ddd d MMM, HH:mm"), Fmt.Local(h.Ended).ToString("HH:mm"), Words.Hours(h.Ended - h.Started), h.Source + "  ·  " + Words.Of(h.Level) }).ToList(),
             (_, c) => c == 3 ? Kit.Fg : Kit.Dim, "Espresso has not held this PC awake yet.");
     }
 }

@@ -131,9 +131,9 @@ public sealed class NowPage : PageBase
         tryWarning.VerticalAlignment = VerticalAlignment.Center;
         afterRow.Children.Add(tryWarning);
 
-        var custom3 = Kit.T("For how long", 13, Kit.Dim);
-        custom3.Margin = new(0, 6, 0, 10);
-        var box = Kit.Stack(0, _levels, custom3, _lengths, custom, afterRow, _then, _note);
+        var lengthLabel = Kit.T("For how long", 13, Kit.Dim);
+        lengthLabel.Margin = new(0, 6, 0, 10);
+        var box = Kit.Stack(0, _levels, lengthLabel, _lengths, custom, afterRow, _then, _note);
         custom.Margin = new(0, 4, 0, 14);
 
         var limits = Kit.Link("What Espresso cannot stop", ShowLimits, 12.5);

@@ -83,15 +83,15 @@ public sealed class RuleDialog : Dialog
             if (v >= 0 && v < _programs.Count) program.Text = _programs[(int)v];
         };
 
-        void Show()
+        void ShowFields()
         {
-            var isProgram = (RuleKind)(long)kind.Value == RuleKind.Program;
+            var isProgram = (RuleKind)kind.Value == RuleKind.Program;
             programField.Visibility = modeField.Visibility = isProgram ? Visibility.Visible : Visibility.Collapsed;
-            directionField.Visibility = (RuleKind)(long)kind.Value == RuleKind.Network ? Visibility.Visible : Visibility.Collapsed;
-            var numberField = (RuleKind)(long)kind.Value is RuleKind.Cpu or RuleKind.Disk or RuleKind.Network;
-            thresholdField.Visibility = numberField ? Visibility.Visible : Visibility.Collapsed;
-            unit.Text = (RuleKind)(long)kind.Value == RuleKind.Cpu ? "percent of the whole processor" : "MB per second";
-            mainsField.Visibility = (RuleKind)(long)kind.Value == RuleKind.Mains ? Visibility.Collapsed : Visibility.Visible;
+            directionField.Visibility = (RuleKind)kind.Value == RuleKind.Network ? Visibility.Visible : Visibility.Collapsed;
+            var hasThreshold = (RuleKind)kind.Value is RuleKind.Cpu or RuleKind.Disk or RuleKind.Network;
+            thresholdField.Visibility = hasThreshold ? Visibility.Visible : Visibility.Collapsed;
+            unit.Text = (RuleKind)kind.Value == RuleKind.Cpu ? "percent of the whole processor" : "MB per second";
+            mainsField.Visibility = (RuleKind)kind.Value == RuleKind.Mains ? Visibility.Collapsed : Visibility.Visible;
         }
 
         void Pick(long v)
@@ -99,7 +99,7 @@ public sealed class RuleDialog : Dialog
             var k = (RuleKind)v;
             threshold.Text = k switch { RuleKind.Cpu => "50", RuleKind.Disk => "5", RuleKind.Network => "0.5", _ => threshold.Text };
             if (name.Text.Trim().Length == 0) name.Text = Kinds.First(o => o.Value == v).Name;
-            Show();
+            ShowFields();
         }
 
         void Preset(string label, RuleKind k, double limit, int sustainFor, int graceFor, Level l,
@@ -115,13 +115,13 @@ public sealed class RuleDialog : Dialog
             if (k == RuleKind.Program) program.Text = "";
             level = l;
             Ux.SetLevel(levels, l);
-            Show();
+            ShowFields();
         }
 
         void Save()
         {
-            var k = (RuleKind)(long)kind.Value;
-            var m = (ProgramMode)(long)mode.Value;
+            var k = (RuleKind)kind.Value;
+            var m = (ProgramMode)mode.Value;
             var pname = program.Text.Trim();
             if (k == RuleKind.Program && m == ProgramMode.Running && pname == "")
             {
@@ -133,13 +133,13 @@ public sealed class RuleDialog : Dialog
             r.Kind = k;
             r.Program = System.IO.Path.GetFileName(pname);
             r.Mode = m;
-            r.Direction = (Direction)(long)direction.Value;
+            r.Direction = (Direction)direction.Value;
             r.Threshold = Ux.Num(threshold, r.Threshold, 0.01, k == RuleKind.Cpu ? 100 : 100000);
             r.SustainSeconds = Ux.Int(sustain, r.SustainSeconds, 0, 3600);
             r.GraceSeconds = Ux.Int(grace, r.GraceSeconds, 0, 3600);
             r.MainsOnly = mainsField.IsChecked == true && k != RuleKind.Mains;
             r.Level = level;
-            r.Then = (Then)(long)then.Value;
+            r.Then = (Then)then.Value;
             r.Name = name.Text.Trim() is { Length: > 0 } n ? n : Kinds.First(o => o.Value == (long)k).Name;
             App.Data.Save(r);
             DialogResult = true;
@@ -170,13 +170,13 @@ public sealed class RuleDialog : Dialog
             Ux.Card("What happens after", "Windows still sleeps at the end of the screen timeout, or on its own schedule, unless the keep-awake wake flag is switched off, because a program asking Windows to stay awake does not cover the whole session.", Kit.Stack(6, then)),
             Kit.Stack(6, Kit.Row(
                     remove,
-                    (Control)Kit.Btn("Save", Save, true), (Control)Kit.Btn("Cancel", () => DialogResult = false))));
+                    Kit.Btn("Save", Save, true), Kit.Btn("Cancel", () => DialogResult = false))));
 
         kind.Select((int)r.Kind);
         mode.Select((int)r.Mode);
         direction.Select((int)r.Direction);
         then.Select((int)r.Then);
-        Show();
+        ShowFields();
         kind.Picked += Pick;
         Loaded += (_, _) => FillPrograms();
     }
