@@ -337,9 +337,9 @@ public sealed class Engine : IDisposable
                 if (s.Until is { } end) wait = Math.Min(wait, Math.Max(50, (int)(end - now).TotalMilliseconds + 20));
 
             snapshot = new Snapshot(active.Count > 0, level, sentence, firstUntil, active, _paused, saving, _manual != null, _manual?.Then ?? Then.Nothing, status, reading);
+            Publish(snapshot);
         }
 
-        Publish(snapshot);
         if (due is { } d) ActionDue?.Invoke(d.Item1, d.Item2);
         return wait;
     }
@@ -422,7 +422,7 @@ public sealed class Engine : IDisposable
 
     /// The stage a rule has reached, without the seconds — the status text counts
     /// them down every pass, which would make every tick look like a change.
-    private static string Stage(string status) => status.Length > 12 ? status[..12] : status;
+    private static string Stage(string status) => status.IndexOfAny("0123456789(".ToCharArray()) is var i and >= 0 ? status[..i] : status;
 
     public void Dispose()
     {

@@ -22,7 +22,7 @@ public sealed class Power
 
         var ok = Native.PowerSetRequest(handle, Native.PowerRequestSystemRequired);
         if (level == Espresso.Core.Level.Display) ok &= Native.PowerSetRequest(handle, Native.PowerRequestDisplayRequired);
-        if (!ok) Log.Write($"Windows refused to set the power request (error {System.Runtime.InteropServices.Marshal.GetLastWin32Error()}).");
+        if (!ok) { Log.Write($"Windows refused to set the power request (error {System.Runtime.InteropServices.Marshal.GetLastWin32Error()})."); Native.CloseHandle(handle); return; }
 
         var old = _handle;
         _handle = handle;

@@ -79,8 +79,13 @@ public sealed class EngineTests : IDisposable
         using var program = Process.Start(path, "60");
         try
         {
-            _db.Save(new Rule { Name = "Nap runs", Enabled = true, Kind = RuleKind.Program, Program = name + ".exe", SustainSeconds = 2, GraceSeconds = 2 });
+            _db.Save(new Rule { Name = "Nap runs", Enabled = true, Kind = RuleKind.Program, Program = name + ".exe", SustainSeconds = 3, GraceSeconds = 2 });
             Until(() => _engine.Now.RuleStatus!.Values.Any(s => s.StartsWith("True for")));
+            _engine.TickNow();
+            var changes = 0;
+            _engine.Changed += () => changes++;
+            Until(() => _engine.Now.RuleStatus!.Values.Any(s => s.StartsWith("True for 1 s")));
+            Assert.Equal(0, changes); // the seconds counting up are no change
             Assert.False(_engine.Holding);
             Until(() => _engine.Holding);
             Assert.Equal($"Awake because: nap runs, {name}.exe is running — the screen may turn off", _engine.Now.Sentence);

@@ -188,7 +188,8 @@ public sealed class Chip : Border
 		BorderThickness = new Thickness(1);
 		Cursor = System.Windows.Input.Cursors.Hand;
 		MouseLeftButtonUp += (_, e) => { e.Handled = true; if (!IsEnabled) return; On = !On; Toggled?.Invoke(); };
-		Kit.ThemeChanged += Paint;
+		Loaded += (_, _) => { Kit.ThemeChanged += Paint; Paint(); };
+		Unloaded += (_, _) => Kit.ThemeChanged -= Paint;
 		_on = on;
 		Paint();
 	}

@@ -56,7 +56,7 @@ public sealed class HistoryPage : PageBase
             _events = Demo ?? await Task.Run(() => SleepLog.Sync(App.Data));
             _loaded = true;
         }
-        catch (Exception ex) { Log.Write("Sleep history: " + ex); }
+        catch (Exception ex) { Log.Write("Sleep history: " + ex); _loaded = true; }
         Render();
     }
 

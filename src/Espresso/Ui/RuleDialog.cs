@@ -66,7 +66,8 @@ public sealed class RuleDialog : Dialog
         {
             try
             {
-                _programs = Process.GetProcesses()
+                var all = Process.GetProcesses();
+                _programs = all
                     .Where(p =>
                     {
                         try { return p.MainWindowHandle != 0; }
@@ -74,6 +75,7 @@ public sealed class RuleDialog : Dialog
                     })
                     .Select(p => p.ProcessName + ".exe")
                     .Distinct(StringComparer.OrdinalIgnoreCase).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList();
+                foreach (var p in all) p.Dispose();
             }
             catch (Exception ex) { Log.Write("Listing programs: " + ex.Message); }
             running.SetOptions(_programs.Select((n, i) => (n, (long)i)).Prepend(("Choose…", -1)), -1);

@@ -15,7 +15,7 @@ public sealed class Tray : IDisposable
 	{
 		_icon.ContextMenuStrip = _menu;
 		_icon.MouseClick += (_, e) => { if (e.Button == Forms.MouseButtons.Left) App.Engine.Toggle(App.Cfg.Level); };
-		_menu.Opening += (_, _) => Menu();
+		_menu.Opening += (_, e) => { Menu(); e.Cancel = false; };
 		Paint();
 	}
 
