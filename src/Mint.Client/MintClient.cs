@@ -162,6 +162,10 @@ public sealed class MintClient
             response.Dispose();
             throw new MintUnreachableException($"The Mint server at {_http.BaseAddress} answered {(int)response.StatusCode}.");
         }
+        if (!response.IsSuccessStatusCode)
+        {
+            response.Dispose();
+        }
         return response.EnsureSuccessStatusCode();
     }
 }
