@@ -157,14 +157,13 @@ public sealed class MintClient
             throw new MintUnreachableException($"The Mint server at {_http.BaseAddress} could not be reached.", ex);
         }
 
-        if ((int)response.StatusCode >= 500)
-        {
-            response.Dispose();
-            throw new MintUnreachableException($"The Mint server at {_http.BaseAddress} answered {(int)response.StatusCode}.");
-        }
         if (!response.IsSuccessStatusCode)
         {
             response.Dispose();
+        }
+        if ((int)response.StatusCode >= 500)
+        {
+            throw new MintUnreachableException($"The Mint server at {_http.BaseAddress} answered {(int)response.StatusCode}.");
         }
         return response.EnsureSuccessStatusCode();
     }
